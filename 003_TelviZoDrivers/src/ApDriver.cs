@@ -70,7 +70,7 @@ namespace TelviZo.Drivers
                         if (!_initialized)
                         {
                             if (!Initialize(_cfg))
-                                return new PosResult { Success = false, Message = PosStrings.Get(PosMsg.TerminalUnreachable, _lang) };
+                                return new PosResult { Success = false, Message = PosStrings.Get(PosMsg.Disconnected, _lang) };
                         }
                         else
                         {
@@ -102,7 +102,7 @@ namespace TelviZo.Drivers
                         if (r == null)
                         {
                             _log?.Warn($"AP {_cfg?.Ip}:{_cfg?.Port} amount={req.Amount} -> null result after {sdkMs}ms");
-                            return new PosResult { Success = false, Message = PosStrings.Get(PosMsg.TerminalUnreachable, _lang) };
+                            return new PosResult { Success = false, Message = PosStrings.Get(PosMsg.Disconnected, _lang) };
                         }
 
                         _log?.Info($"AP {_cfg?.Ip}:{_cfg?.Port} amount={req.Amount} -> code={r.ErrorCode} " +

@@ -76,7 +76,7 @@ namespace TelviZo.Drivers
                         if (!_initialized)
                         {
                             if (!Initialize(_cfg))
-                                return new PosResult { Success = false, Message = PosStrings.Get(PosMsg.TerminalUnreachable, _lang) };
+                                return new PosResult { Success = false, Message = PosStrings.Get(PosMsg.Disconnected, _lang) };
                         }
                         else
                         {
@@ -94,7 +94,7 @@ namespace TelviZo.Drivers
 
                         // Defensive: if _transaction is null, retry.
                         if (_transaction == null && !Initialize(_cfg))
-                            return new PosResult { Success = false, Message = PosStrings.Get(PosMsg.CannotInitVendor, _lang) };
+                            return new PosResult { Success = false, Message = PosStrings.Get(PosMsg.NotInitialized, _lang) };
 
                         // Codes shorter than four characters are offset by 10000, so 42 becomes
                         // "10042", while 12345 passes through unchanged. Only the fifth argument
@@ -106,7 +106,7 @@ namespace TelviZo.Drivers
                             "0", req.OrderCode.ToString(), "1", req.Amount.ToString(), oc, "shop.example", "0");
 
                         if (r == null)
-                            return new PosResult { Success = false, Message = PosStrings.Get(PosMsg.TerminalUnreachable, _lang) };
+                            return new PosResult { Success = false, Message = PosStrings.Get(PosMsg.Disconnected, _lang) };
 
                         // Enum ToString gives the member name, or the plain number as digits when
                         // ReturnCode matches no defined member.

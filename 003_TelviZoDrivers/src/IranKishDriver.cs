@@ -56,7 +56,7 @@ namespace TelviZo.Drivers
                         // The first charge initializes lazily from the config saved by an earlier
                         // Initialize call.
                         if (!_initialized && !Initialize(_cfg))
-                            return new PosResult { Success = false, Message = PosStrings.Get(PosMsg.TerminalUnreachable, _lang) };
+                            return new PosResult { Success = false, Message = PosStrings.Get(PosMsg.Disconnected, _lang) };
                         return ParseResponse(((IntractingCore)_tcpDriver).Sale(req.Amount.ToString()), req.Amount);
                     }
                     catch (ObjectDisposedException)
@@ -69,10 +69,10 @@ namespace TelviZo.Drivers
                         if (Initialize(_cfg))
                         {
                             try { return ParseResponse(((IntractingCore)_tcpDriver).Sale(req.Amount.ToString()), req.Amount); }
-                            catch (Exception retryEx) { return new PosResult { Success = false, Message = string.Format(PosStrings.Get(PosMsg.VendorErrorPrefix, _lang), retryEx.Message) }; }
+                            catch (Exception retryEx) { return new PosResult { Success = false, Message = string.Format(PosStrings.Get(PosMsg.DisconnectedRetryFailed, _lang), retryEx.Message) }; }
                         }
                         // Reached only when re-initializing the rebuilt Total fails.
-                        return new PosResult { Success = false, Message = PosStrings.Get(PosMsg.DriverDisposed, _lang) };
+                        return new PosResult { Success = false, Message = PosStrings.Get(PosMsg.NotInitialized, _lang) };
                     }
                     catch (Exception ex)
                     {

@@ -197,7 +197,7 @@ namespace TelviZo.Drivers
                                 $"{Psp} {_cfg?.Ip}:{_cfg?.Port} amount={req.Amount} — no connection to the " +
                                 $"reader; it is still holding the previous transaction. Reported as busy, device untouched.",
                                 null);
-                            resultAfterSend.Message = Pos.PosStrings.Get(Pos.PosMsg.BridgeBusy, _lang);
+                            resultAfterSend.Message = Pos.PosStrings.Get(Pos.PosMsg.ReaderBusy, _lang);
                         }
 
                         if (resultAfterSend.Success) _initialized = true;
@@ -206,7 +206,7 @@ namespace TelviZo.Drivers
                 }
                 catch (OperationCanceledException)
                 {
-                    return new PosResult { Success = false, Message = Pos.PosStrings.Get(Pos.PosMsg.Cancelled, _lang), Amount = PosHelpers.AddCommaToNumber(req.Amount) };
+                    return new PosResult { Success = false, Message = Pos.PosStrings.Get(Pos.PosMsg.CancelRequest, _lang), Amount = PosHelpers.AddCommaToNumber(req.Amount) };
                 }
                 catch (Exception ex)
                 {

@@ -91,8 +91,8 @@ namespace TelviZo.Drivers
                     {
                         // Settings are reapplied on every send, so a failed Initialize does not
                         // block a later retry.
-                        if (_factory == null || _cfg == null) return new PosResult { Success = false, Message = Pos.PosStrings.Get(Pos.PosMsg.SepUnavailable, _lang) };
-                        if (!_factory.SetLan(_cfg.Ip)) return new PosResult { Success = false, Message = Pos.PosStrings.Get(Pos.PosMsg.SepUnavailable, _lang) };
+                        if (_factory == null || _cfg == null) return new PosResult { Success = false, Message = Pos.PosStrings.Get(Pos.PosMsg.NotInitialized, _lang) };
+                        if (!_factory.SetLan(_cfg.Ip)) return new PosResult { Success = false, Message = Pos.PosStrings.Get(Pos.PosMsg.NotInitialized, _lang) };
                         _factory.Initialization(ResponseLanguage.EN, 10, AsyncType.Sync);
 
                         DateTime t0 = DateTime.UtcNow;
@@ -121,7 +121,7 @@ namespace TelviZo.Drivers
                                 return new PosResult
                                 {
                                     Success = false,
-                                    Message = Pos.PosStrings.Get(Pos.PosMsg.StatusUnreadable, _lang),
+                                    Message = Pos.PosStrings.Get(Pos.PosMsg.ReaderReplyUnreadable, _lang),
                                     Amount = PosHelpers.AddCommaToNumber(req.Amount),
                                 };
                             }
@@ -135,8 +135,8 @@ namespace TelviZo.Drivers
                             {
                                 Success = false,
                                 Message = alive == false
-                                    ? string.Format(Pos.PosStrings.Get(Pos.PosMsg.SepConnectFailed, _lang), _cfg.Ip)
-                                    : Pos.PosStrings.Get(Pos.PosMsg.SepUnavailable, _lang),
+                                    ? string.Format(Pos.PosStrings.Get(Pos.PosMsg.ReaderUnreachable, _lang), _cfg.Ip)
+                                    : Pos.PosStrings.Get(Pos.PosMsg.NotInitialized, _lang),
                                 Amount = PosHelpers.AddCommaToNumber(req.Amount),
                             };
                         }

@@ -1,0 +1,76 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using TelviZo.Logging;
+using TelviZo.Pos;
+
+namespace TelviZo.Drivers
+{
+    /// <summary>
+    /// The bridge's console host. The till starts it as
+    /// TelviZoDrivers.exe --port P --token T --parent-pid PID --lang fa|en --log-dir DIR [--debug]
+    /// and it serves until Ctrl+C / SIGTERM, or until the watchdog sees the parent gone.
+    /// </summary>
+    public static class Program
+    {
+        public static int Main(string[] args)
+        {
+            BridgeOptions opts;
+            try { opts = ParseOptions(args); }
+            catch (Exception ex)
+            {
+                Console.Error.WriteLine(ex.Message);
+                return 2;
+            }
+
+            var log = new FileLogger(opts.LogDir ?? "logs", opts.Debug, 30);
+            var lang = opts.Lang;
+            var factories = new Dictionary<string, Func<IPosDriver>>(StringComparer.Ordinal)
+            {
+                { Psp.AP, () => new ApDriver(log, lang) },
+                { Psp.PARSIAN, () => new ParsianDriver(log, lang) },
+                { Psp.NOVIN, () => new NovinDriver(log, lang) },
+                { Psp.IRAN_KISH, () => new IranKishDriver(log, lang) },
+                { Psp.BEH_PARDAKHTE_MELLAT, () => new BehPardakhtDriver(log, lang) },
+                { Psp.SEP, () => new SepDriver(log, lang) },
+            };
+            var pos = new PosService(factories, log, lang: lang);
+            pos.ProbeDrivers();
+
+            var stopped = new ManualResetEventSlim(false);
+            using (var host = new BridgeHost(opts, log, pos))
+            {
+                Console.CancelKeyPress += (s, e) => { e.Cancel = true; stopped.Set(); };
+                AppDomain.CurrentDomain.ProcessExit += (s, e) => stopped.Set();
+                host.Start();
+                Console.WriteLine($"TelviZo bridge listening on http://127.0.0.1:{host.Port}/");
+                stopped.Wait();
+                log.Info("TelviZo stopping.");
+                pos.Dispose();
+            }
+            return 0;
+        }
+
+        public static BridgeOptions ParseOptions(string[] args)
+        {
+            var opts = new BridgeOptions();
+            for (int i = 0; i < args.Length; i++)
+            {
+                string name = args[i];
+                if (name == "--debug") { opts.Debug = true; continue; }
+                if (i + 1 >= args.Length) throw new ArgumentException("missing value for " + name);
+                string value = args[++i];
+                switch (name)
+                {
+                    case "--port": opts.Port = int.Parse(value); break;
+                    case "--token": opts.Token = value; break;
+                    case "--parent-pid": opts.ParentPid = int.Parse(value); break;
+                    case "--lang": opts.Lang = value; break;
+                    case "--log-dir": opts.LogDir = value; break;
+                    default: throw new ArgumentException("unknown option " + name);
+                }
+            }
+            return opts;
+        }
+    }
+}

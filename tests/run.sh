@@ -1,0 +1,14 @@
+#!/usr/bin/env bash
+# Builds everything, then runs the xunit tests under Mono.
+set -euo pipefail
+cd "$(dirname "$0")/.."
+./build.sh
+runner="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
+set +e
+mono "$runner" tests/TelviZo.Tests/bin/Debug/TelviZo.Tests.dll -noshadow "$@" | tee /tmp/telvizo-tests.out
+rc=${PIPESTATUS[0]}
+set -e
+summary=$(grep -o 'Total: [0-9]*, Errors: [0-9]*, Failed: [0-9]*, Skipped: [0-9]*' /tmp/telvizo-tests.out | tail -1)
+read -r total errors failed skipped <<<"$(echo "$summary" | tr -dc '0-9 ' )"
+[ -n "$summary" ] && echo "$((total - failed - skipped)) passed, $((failed + errors)) failed, $skipped skipped"
+exit "$rc"
