@@ -24,8 +24,29 @@ namespace TelviZo.Drivers
             }
 
             var log = new FileLogger(opts.LogDir ?? "logs", opts.Debug, 30);
-            var lang = opts.Lang;
-            var factories = new Dictionary<string, Func<IPosDriver>>(StringComparer.Ordinal)
+            var pos = new PosService(PosFactories(log, opts.Lang), log, lang: opts.Lang);
+            pos.ProbeDrivers();
+
+            var stopped = new ManualResetEvent(false);
+            using (var host = new BridgeHost(opts, log, pos))
+            {
+                Console.CancelKeyPress += (s, e) => { e.Cancel = true; stopped.Set(); };
+                AppDomain.CurrentDomain.ProcessExit += (s, e) => stopped.Set();
+                host.Start();
+                Console.WriteLine($"TelviZo bridge listening on http://127.0.0.1:{host.Port}/");
+                WaitHandle term = SigTerm();
+                if (term != null) new Thread(() => { term.WaitOne(); stopped.Set(); }) { IsBackground = true }.Start();
+                stopped.WaitOne();
+                log.Info("TelviZo stopping.");
+                pos.Dispose();
+            }
+            return 0;
+        }
+
+        /// <summary>One driver factory per PSP, each driver with the log and the language.</summary>
+        public static Dictionary<string, Func<IPosDriver>> PosFactories(ILog log, string lang)
+        {
+            return new Dictionary<string, Func<IPosDriver>>(StringComparer.Ordinal)
             {
                 { Psp.AP, () => new ApDriver(log, lang) },
                 { Psp.PARSIAN, () => new ParsianDriver(log, lang) },
@@ -34,21 +55,18 @@ namespace TelviZo.Drivers
                 { Psp.BEH_PARDAKHTE_MELLAT, () => new BehPardakhtDriver(log, lang) },
                 { Psp.SEP, () => new SepDriver(log, lang) },
             };
-            var pos = new PosService(factories, log, lang: lang);
-            pos.ProbeDrivers();
+        }
 
-            var stopped = new ManualResetEventSlim(false);
-            using (var host = new BridgeHost(opts, log, pos))
-            {
-                Console.CancelKeyPress += (s, e) => { e.Cancel = true; stopped.Set(); };
-                AppDomain.CurrentDomain.ProcessExit += (s, e) => stopped.Set();
-                host.Start();
-                Console.WriteLine($"TelviZo bridge listening on http://127.0.0.1:{host.Port}/");
-                stopped.Wait();
-                log.Info("TelviZo stopping.");
-                pos.Dispose();
-            }
-            return 0;
+        /// <summary>
+        /// Under Mono, SIGTERM ends the process without ProcessExit; Mono.Posix's UnixSignal (a
+        /// WaitHandle) is signalled instead. Null where there is no Mono.Posix (Windows).
+        /// </summary>
+        private static WaitHandle SigTerm()
+        {
+            const string posix = ", Mono.Posix, Version=4.0.0.0, Culture=neutral, PublicKeyToken=0738eb9f132ed756";
+            Type signal = Type.GetType("Mono.Unix.UnixSignal" + posix), signum = Type.GetType("Mono.Unix.Native.Signum" + posix);
+            try { return signal == null ? null : (WaitHandle)Activator.CreateInstance(signal, Enum.Parse(signum, "SIGTERM")); }
+            catch (Exception) { return null; }
         }
 
         public static BridgeOptions ParseOptions(string[] args)

@@ -59,7 +59,6 @@ namespace CardReader
 
         static void ServeTcp(IPEndPoint at)
         {
-            Console.WriteLine($"card reader listening on {at}");
             // An AP caller binds this very port for the reply right after sending its request, so
             // the listener must be gone first: this thread runs real-time (SCHED_FIFO, needs root)
             // so that it closes the listener as soon as the connection is accepted.
@@ -75,6 +74,7 @@ namespace CardReader
                 warm.Accept().Close();
                 warm.Close();
             }
+            bool announced = false;
             while (true)
             {
                 var listener = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
@@ -86,6 +86,8 @@ namespace CardReader
                     catch (SocketException) { Thread.Sleep(5); }
                 }
                 listener.Listen(1);
+                if (!announced) Console.WriteLine($"card reader listening on {at}");
+                announced = true;
                 Socket conn = listener.Accept();
                 // A reader serves one caller at a time, and an AP caller listens on this very
                 // port for the reply, so the port is given up at once.
