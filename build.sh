@@ -3,3 +3,4 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 dotnet build TelviZo.slnx -nologo -v q
+bash stubs/native/build.sh

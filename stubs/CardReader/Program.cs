@@ -139,11 +139,13 @@ namespace CardReader
         static void ServeSerial(string device)
         {
             Console.WriteLine($"card reader on serial line {device}");
-            using (var line = new FileStream(device, FileMode.Open, FileAccess.ReadWrite))
+            // One stream each way: a shared read/write buffer would send what was read back out.
+            using (var input = new FileStream(device, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            using (var line = new FileStream(device, FileMode.Open, FileAccess.Write, FileShare.ReadWrite))
             {
                 while (true)
                 {
-                    string request = ReadLine(line);
+                    string request = ReadLine(input);
                     if (request == null) return;
                     Console.WriteLine("<- " + request.TrimEnd());
                     string answer = request.StartsWith("$") ? AnswerAp(request) : AnswerSdk(request.Trim()) + "\n";

@@ -12,6 +12,7 @@ using Xunit;
 namespace TelviZo.Tests
 {
     /// <summary>Each PSP's real driver, wired as the console host wires it, against the card reader stand-in.</summary>
+    [Collection(PosInterfaceTests.SendInfoState)]
     public class PosDriverTests
     {
         static Bridge Start() => new Bridge(Program.PosFactories(new FileLogger(System.IO.Path.GetTempPath() + "telvizo-test-logs", true), "en"));

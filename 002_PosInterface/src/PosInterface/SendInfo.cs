@@ -22,6 +22,7 @@ namespace PosInterface
         SocketTerminal STerminal;
 
         SerialPort port;
+        static readonly bool IsMono = Type.GetType("Mono.Runtime") != null;
         static string FinalRecievdMsg;
         static PaymentResult FinalResult;
 
@@ -467,6 +468,8 @@ namespace PosInterface
                 while (FinalResult == null && tmr.isActive() && !tmr.isTimeOut())
                 {
                     wait++;
+                    // Mono never raises DataReceived, so there the reply is read here.
+                    if (IsMono && port.BytesToRead > 0) Port_DataRecieved(port, null);
                 }
 
                 if (FinalResult == null)
