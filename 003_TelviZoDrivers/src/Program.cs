@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
+using TelviZo.CallerId;
 using TelviZo.Logging;
 using TelviZo.Pos;
 
@@ -9,6 +10,7 @@ namespace TelviZo.Drivers
     /// <summary>
     /// The bridge's console host. The till starts it as
     /// TelviZoDrivers.exe --port P --token T --parent-pid PID --lang fa|en --log-dir DIR [--debug]
+    ///                   [--city-code 021] [--recordings DIR]
     /// and it serves until Ctrl+C / SIGTERM, or until the watchdog sees the parent gone.
     /// </summary>
     public static class Program
@@ -16,7 +18,8 @@ namespace TelviZo.Drivers
         public static int Main(string[] args)
         {
             BridgeOptions opts;
-            try { opts = ParseOptions(args); }
+            string cityCode, recordings;
+            try { opts = ParseOptions(args, out cityCode, out recordings); }
             catch (Exception ex)
             {
                 Console.Error.WriteLine(ex.Message);
@@ -27,8 +30,14 @@ namespace TelviZo.Drivers
             var pos = new PosService(PosFactories(log, opts.Lang), log, lang: opts.Lang);
             pos.ProbeDrivers();
 
+            var callerId = new CallerIdService();
+            var techno = new TechnoCallerDriver(callerId, log, cityCode);
+            var posCallerId = new PosCallerIdDriver(callerId, log, cityCode, recordings);
+            techno.Start();
+            if (!posCallerId.Start()) log.Warn("POS caller-ID device not started.");
+
             var stopped = new ManualResetEvent(false);
-            using (var host = new BridgeHost(opts, log, pos))
+            using (var host = new BridgeHost(opts, log, pos, callerId))
             {
                 Console.CancelKeyPress += (s, e) => { e.Cancel = true; stopped.Set(); };
                 AppDomain.CurrentDomain.ProcessExit += (s, e) => stopped.Set();
@@ -38,6 +47,8 @@ namespace TelviZo.Drivers
                 if (term != null) new Thread(() => { term.WaitOne(); stopped.Set(); }) { IsBackground = true }.Start();
                 stopped.WaitOne();
                 log.Info("TelviZo stopping.");
+                techno.Dispose();
+                posCallerId.Dispose();
                 pos.Dispose();
             }
             return 0;
@@ -69,9 +80,15 @@ namespace TelviZo.Drivers
             catch (Exception) { return null; }
         }
 
-        public static BridgeOptions ParseOptions(string[] args)
+        /// <summary>
+        /// The bridge's options, and the caller-ID ones: --city-code (put in front of local numbers)
+        /// and --recordings (the folder for call recordings, "recordings" by default).
+        /// </summary>
+        public static BridgeOptions ParseOptions(string[] args, out string cityCode, out string recordings)
         {
             var opts = new BridgeOptions();
+            cityCode = "";
+            recordings = "recordings";
             for (int i = 0; i < args.Length; i++)
             {
                 string name = args[i];
@@ -85,6 +102,8 @@ namespace TelviZo.Drivers
                     case "--parent-pid": opts.ParentPid = int.Parse(value); break;
                     case "--lang": opts.Lang = value; break;
                     case "--log-dir": opts.LogDir = value; break;
+                    case "--city-code": cityCode = value; break;
+                    case "--recordings": recordings = value; break;
                     default: throw new ArgumentException("unknown option " + name);
                 }
             }

@@ -211,7 +211,7 @@ namespace TelviZo.Drivers
             c.event_type = CallerIdEventType.Incoming;
             c.tel_status = "RINGING";
             c.phone_number = fixedPhone;
-            c.log_type = CallLogType.Incomming;
+            c.log_type = CallLogType.Incoming;
             return c;
         }
 
