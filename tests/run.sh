@@ -5,6 +5,8 @@ cd "$(dirname "$0")/.."
 ./build.sh
 # The netsh / ipconfig stand-ins on PATH, as the start command puts them, with a state file of their own.
 export PATH="$PWD/stubs/tools:$PATH" TELVIZO_TOOLS_STATE="$(mktemp)"
+# The native stand-ins (caller-ID devices, Win32 pump, spooler).
+export LD_LIBRARY_PATH="$PWD/stubs/native${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
 runner="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 set +e
 mono "$runner" tests/TelviZo.Tests/bin/Debug/TelviZo.Tests.dll -noshadow "$@" | tee /tmp/telvizo-tests.out

@@ -10,14 +10,16 @@ namespace TelviZo.Tests
     {
         private readonly Process _process;
 
-        public StandIn(string exe, string args, string readyLine)
+        public StandIn(string exe, string args, string readyLine, params (string Name, string Value)[] env)
         {
             string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, exe);
-            _process = Process.Start(new ProcessStartInfo("mono", "\"" + path + "\" " + args)
+            var psi = new ProcessStartInfo("mono", "\"" + path + "\" " + args)
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true
-            });
+            };
+            foreach (var (name, value) in env) psi.EnvironmentVariables[name] = value;
+            _process = Process.Start(psi);
             var ready = new ManualResetEventSlim();
             _process.OutputDataReceived += (s, e) => { if (e.Data != null && e.Data.Contains(readyLine)) ready.Set(); };
             _process.BeginOutputReadLine();
