@@ -8,3 +8,4 @@ gcc -shared -fPIC -O2 -o libkernel32.so win32pump.c -lpthread
 gcc -shared -fPIC -O2 -o libuser32.so win32pump.c -lpthread
 gcc -shared -fPIC -O2 -o libTechnoCaller.so technocaller.c
 gcc -shared -fPIC -O2 -o libPOS_CIDR.so poscidr.c -lpthread
+gcc -shared -fPIC -O2 -o libwinspool.drv.so winspool.c -lcups
