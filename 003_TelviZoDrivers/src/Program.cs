@@ -40,7 +40,9 @@ namespace TelviZo.Drivers
             using (var host = new BridgeHost(opts, log, pos, callerId))
             {
                 Console.CancelKeyPress += (s, e) => { e.Cancel = true; stopped.Set(); };
-                AppDomain.CurrentDomain.ProcessExit += (s, e) => stopped.Set();
+                // The watchdog ends the process with Environment.Exit: the caller-ID pump is let go
+                // first, as Mono's exit waits on a thread blocked in the native message loop.
+                AppDomain.CurrentDomain.ProcessExit += (s, e) => { posCallerId.Dispose(); stopped.Set(); };
                 host.Start();
                 Console.WriteLine($"TelviZo bridge listening on http://127.0.0.1:{host.Port}/");
                 WaitHandle term = SigTerm();

@@ -3,7 +3,7 @@
  *   <line> <message>        e.g. "1 RING", "1 CID=09121234567", "1 OFFHOOK", "1 ONHOOK", "1 CIDEND"
  *   0 LINES=<n>             the device now has n phone lines
  * (the words PosCallerIdStateMachine reads). CIDR_RegisterEvent calls the callback from the
- * stand-in's own thread with each message. It starts with TELVIZO_CIDR_LINES lines (default 2).
+ * stand-in's own threads with each message. It starts with TELVIZO_CIDR_LINES lines (default 2).
  * CIDR_SaveLine records a line into the named file until it is called with an empty name;
  * CIDR_PlayLine plays a line back (line 0 stops), which here is only reported on stderr. */
 #include <pthread.h>
@@ -50,17 +50,29 @@ const char16_t *CIDR_Info(void)
     return info;
 }
 
+typedef struct { int line; char16_t msg[256]; } event;
+
+static void *deliver(void *arg)
+{
+    event *ev = arg;
+    if (callback) callback(ev->line, ev->msg);
+    return NULL;
+}
+
+/* Each message is delivered on a thread of its own that ends after the callback, so no thread of
+ * this stand-in stays inside the host's runtime (a host waits for such threads when it exits). */
 static void *watch(void *arg)
 {
     char line[512];
     for (;;) {
         while (next_event(&src, line, sizeof line)) {
-            int n = 0, used = 0;
-            if (sscanf(line, "%d %n", &n, &used) < 1) continue;
-            if (n == 0) sscanf(line + used, "LINES=%d", &lines);
-            char16_t msg[256];
-            widen(msg, line + used, 256);
-            if (callback) callback(n, msg);
+            event ev = { 0 };
+            int used = 0;
+            if (sscanf(line, "%d %n", &ev.line, &used) < 1) continue;
+            if (ev.line == 0) sscanf(line + used, "LINES=%d", &lines);
+            widen(ev.msg, line + used, 256);
+            pthread_t t;
+            if (pthread_create(&t, NULL, deliver, &ev) == 0) pthread_join(t, NULL);
         }
         usleep(50 * 1000);
     }
