@@ -17,12 +17,12 @@ namespace Kiccc.Ing.PcPos.TotalPOS
 {
     public class Total : Core.IntractingCore
     {
-        private string _serialNo, _merchantId, _terminalId, _ip;
+        private string _ip;
         private int _port, _timeoutSeconds;
 
+        /// <summary>The reader's address; the terminal's own ids are the reader's to know.</summary>
         public void InitiateService(string serialNo, string merchantId, string terminalId, string ip, int port, int timeoutSeconds)
         {
-            _serialNo = serialNo; _merchantId = merchantId; _terminalId = terminalId;
             _ip = ip; _port = port; _timeoutSeconds = timeoutSeconds;
         }
 
