@@ -34,6 +34,9 @@ namespace TelviZo.Drivers
             public int Rings;
             public DateTime? LastRing;
             public DateTime? AnswerTime;
+
+            /// <summary>A call that rang first came in; one that did not was dialled out.</summary>
+            public CallLogType Direction => LastRing.HasValue ? CallLogType.Incoming : CallLogType.OutCome;
         }
 
         /// <summary>The device now reports this many lines: the lines that came or went.</summary>
@@ -85,10 +88,10 @@ namespace TelviZo.Drivers
                     events.Add(New(line, CallerIdEventType.CallStart, now, e =>
                     {
                         e.tel_status = "ANSWERING"; e.isAnswring = true; e.answerTime = now; e.phone_number = s.Phone;
-                        e.count_ring = s.Rings; e.log_type = s.LastRing.HasValue ? CallLogType.Incoming : CallLogType.OutCome;
+                        e.count_ring = s.Rings; e.log_type = s.Direction;
                     }));
                 }
-                else if ((msg == OnHook || msg == CidEnd) && (s.AnswerTime.HasValue || msg == CidEnd))
+                else if (msg == CidEnd || (msg == OnHook && s.AnswerTime.HasValue))
                 {
                     var ended = msg == OnHook ? CallerIdEventType.CallEnd : CallerIdEventType.CidEnd;
                     events.Add(New(line, ended, now, e =>
@@ -96,8 +99,7 @@ namespace TelviZo.Drivers
                         e.tel_status = "HOLD_DOWN"; e.phone_number = s.Phone; e.count_ring = s.Rings;
                         e.answerTime = s.AnswerTime;
                         e.duration_seconds = s.AnswerTime.HasValue ? (int)(now - s.AnswerTime.Value).TotalSeconds : 0;
-                        e.log_type = !s.AnswerTime.HasValue ? CallLogType.NotAnswer
-                                   : s.LastRing.HasValue ? CallLogType.Incoming : CallLogType.OutCome;
+                        e.log_type = s.AnswerTime.HasValue ? s.Direction : CallLogType.NotAnswer;
                     }));
                     _lines[line] = new Line();
                 }
