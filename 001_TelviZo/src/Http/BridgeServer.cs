@@ -86,7 +86,8 @@ namespace TelviZo.Http
             {
                 _log.Error($"Unhandled error on {ctx.Method} {ctx.Path}", ex);
                 try { await ctx.Json(new { ok = false, error = "Internal error" }, 500).ConfigureAwait(false); }
-                catch { /* response already partially written */ }
+                // The response already began or the client is gone: abort it, so its connection is released.
+                catch { try { rawCtx.Response.Abort(); } catch { } }
             }
         }
 

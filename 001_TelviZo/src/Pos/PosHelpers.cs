@@ -23,9 +23,8 @@ namespace TelviZo.Pos
                 // A zero timeout never blocks; a false result means someone holds the gate, so it
                 // is left for the live operation.
                 if (!gate.Wait(0)) return false; // busy: keep
-                // The slot taken by the probe is given back before disposing, so the count is as
-                // it was.
-                gate.Release();
+                // The slot taken by the probe is kept while disposing, so no operation can take the
+                // gate in between and then find it disposed under its own Release.
                 gate.Dispose(); // idle, proven by the try-wait above
                 return true;
             }

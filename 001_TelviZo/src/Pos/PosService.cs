@@ -75,7 +75,10 @@ namespace TelviZo.Pos
         }
 
         /// <summary>Configured PSPs whose driver has not failed to load.</summary>
-        public IReadOnlyList<string> LoadedDrivers => _factories.Keys.Where(k => !_failed.Contains(k)).ToList();
+        public IReadOnlyList<string> LoadedDrivers
+        {
+            get { lock (_gate) return _factories.Keys.Where(k => !_failed.Contains(k)).ToList(); }
+        }
 
         /// <summary>PSPs whose driver failed to load.</summary>
         public IReadOnlyList<string> FailedDrivers

@@ -21,7 +21,7 @@ namespace TelviZo.Pos.Mappers
             CultureInfo stampCulture = culture;
             // Falls back to the current time when the device stamp is empty, filled with zeros or
             // unreadable.
-            if (string.IsNullOrEmpty(dateTimeStr) || dateTimeStr.Contains("0000000") ||
+            if (string.IsNullOrEmpty(dateTimeStr) || dateTimeStr.Trim('0').Length == 0 ||
                 !PosHelpers.TryParseStamp(dateTimeStr, "yyyyMMddHHmmss", culture, out date, out stampCulture))
             {
                 date = now();
