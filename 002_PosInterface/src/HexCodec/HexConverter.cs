@@ -18,7 +18,7 @@ namespace HexCodec
             if (s.Length == 0)
                 return (null);
 
-            while (nPos < s.Length)
+            while (nPos < bytes.Length * 2)
             {
                 int nn;
 

@@ -296,6 +296,8 @@ namespace PosClient
                         {
                             PosInterface.PosInquiryTitleRequest titleRequest = new PosInterface.PosInquiryTitleRequest();
                             result = ParseInquiryTitleRequest(fields, out titleRequest);
+                            // A checked frame missing a required field is invalid, not incomplete.
+                            isValid = result;
                             request = titleRequest;
                             return result;
                         }
@@ -303,6 +305,7 @@ namespace PosClient
                         {
                             PosInterface.PosInquiryRequest inquiryRequest = new PosInterface.PosInquiryRequest();
                             result = ParseInquiryRequest(fields, out inquiryRequest);
+                            isValid = result;
                             request = inquiryRequest;
                             return result;
                         }

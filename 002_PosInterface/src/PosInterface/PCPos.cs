@@ -506,8 +506,8 @@ namespace PosInterface
             }
             catch (Exception) {};
 
-            // Polls every 10 ms until the aborted thread leaves the Running state.
-            while (execThread != null && execThread.ThreadState == ThreadState.Running)
+            // Polls every 10 ms until the aborted thread has ended.
+            while (execThread != null && execThread.IsAlive)
                 Thread.Sleep(10);
 
             if (channel != null)

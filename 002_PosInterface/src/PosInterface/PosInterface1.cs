@@ -205,19 +205,20 @@ namespace PosInterface
             byte[] buf = new byte[1024];
             while (state.AvailableData > 0)
             {
-                // Reads at most 1024 bytes per pass, and each chunk is parsed alone: a request
-                // split across two reads reaches TryParseRequest as two separate partial buffers,
-                // and only `buf` with its `len` is parsed.
+                // Reads at most 1024 bytes per pass; a request split across reads, or longer than
+                // one read, is parsed whole from `_msg`.
                 int len = state.Read(buf, 0, 1024);
                 if (len > 0)
                 {
-                    // `_msg` collects the raw text of the whole connection and is cleared only
-                    // after a title reply, so it keeps growing across inquiry requests and
-                    // unparsed chunks.
+                    // `_msg` collects the raw text read since the last whole request; it is cleared
+                    // once a request parses or proves invalid, and kept while it is incomplete.
                     _msg += Encoding.UTF8.GetString(buf, 0, len);
                     bool correctlyReceived = false;
                     PosRequest request = null;
-                    if (PosClient.PosMessageCodec.TryParseRequest(buf, len, out correctlyReceived, out  request))
+                    byte[] pending = Encoding.UTF8.GetBytes(_msg);
+                    bool parsed = PosClient.PosMessageCodec.TryParseRequest(pending, pending.Length, out correctlyReceived, out  request);
+                    if (parsed || !correctlyReceived) _msg = "";
+                    if (parsed)
                     {
                         if (request is PosInquiryTitleRequest)
                         {

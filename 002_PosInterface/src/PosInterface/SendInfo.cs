@@ -253,7 +253,9 @@ namespace PosInterface
 
                         if (Convert.ToUInt32(RecievedId) != _Id) { return false; }
 
-                        if (SplittedString.Length > 0)
+                        // A field is data only when it stands before the message id and the
+                        // checksum, the last two fields.
+                        if (SplittedString.Length > 3)
                         {
                             if (!String.IsNullOrEmpty(SplittedString[1]))
                             {
@@ -261,17 +263,17 @@ namespace PosInterface
                                 RetValue.ErrorMsg = GetMsg(Convert.ToInt32(SplittedString[1]));
                             }
                         }
-                        if (SplittedString.Length > 1)
+                        if (SplittedString.Length > 4)
                         {
                             if (!String.IsNullOrEmpty(SplittedString[2]))
                                 RetValue.PaymentAmount = Convert.ToInt64(SplittedString[2]);
 
                         }
-                        if (SplittedString.Length > 2)
+                        if (SplittedString.Length > 5)
                         {
                             if (!String.IsNullOrEmpty(SplittedString[3]))
                             {
-                                RetValue.RRN = Convert.ToInt32(SplittedString[3]);
+                                RetValue.RRN = Convert.ToInt64(SplittedString[3]);
                                 if (RetValue.RRN <= 0)
                                 {
                                     RetValue.ErrorCode = -1;
@@ -279,17 +281,17 @@ namespace PosInterface
                                 }
                             }
                         }
-                        if (SplittedString.Length > 3)
+                        if (SplittedString.Length > 6)
                         {
                             if (!String.IsNullOrEmpty(SplittedString[4]))
-                                RetValue.Stan = Convert.ToInt32(SplittedString[4]);
+                                RetValue.Stan = Convert.ToInt64(SplittedString[4]);
                             if (RetValue.Stan <= 0)
                             {
                                 RetValue.ErrorCode = -1;
                                 RetValue.ErrorMsg = "تراکنش نا موفق";
                             }
                         }
-                        if (SplittedString.Length > 4)
+                        if (SplittedString.Length > 7)
                         {
                             if (!String.IsNullOrEmpty(SplittedString[5]))
                                 RetValue.DateTime = Convert.ToString(SplittedString[5]);
@@ -300,20 +302,20 @@ namespace PosInterface
                                 RetValue.ErrorMsg = "تراکنش نا موفق";
                             }
                         }
-                        if (SplittedString.Length > 5)
+                        if (SplittedString.Length > 8)
                         {
                             if (!String.IsNullOrEmpty(SplittedString[6]))
-                                RetValue.MerchantId = Convert.ToInt32(SplittedString[6]);
+                                RetValue.MerchantId = Convert.ToInt64(SplittedString[6]);
                             if (RetValue.MerchantId <= 0)
                             {
                                 RetValue.ErrorCode = -1;
                                 RetValue.ErrorMsg = "تراکنش نا موفق";
                             }
                         }
-                        if (SplittedString.Length > 6)
+                        if (SplittedString.Length > 9)
                         {
                             if (!String.IsNullOrEmpty(SplittedString[7]))
-                                RetValue.TerminalId = Convert.ToInt32(SplittedString[7]);
+                                RetValue.TerminalId = Convert.ToInt64(SplittedString[7]);
                             if (RetValue.TerminalId <= 0)
                             {
                                 RetValue.ErrorCode = -1;
@@ -526,7 +528,8 @@ namespace PosInterface
             }
             catch (Exception ex)
             {
-                throw ex;
+                // Raised on the port's own thread: the failure becomes the result the send waits for.
+                SetErrorMsg(ex.Message);
             }
         }
 

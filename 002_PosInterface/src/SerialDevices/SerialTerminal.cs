@@ -91,8 +91,8 @@ namespace SerialDevices
 				state.cnt = port.BytesToRead;
 				if (state.cnt > 0)
 				{
-					port.Read(buffer, received, state.cnt);
-					received = received+state.cnt;
+					// Only what fits in the buffer is read, and only the bytes Read returns count.
+					received += port.Read(buffer, received, Math.Min(state.cnt, 1000 - received));
 				}
 				else
 				{
@@ -110,6 +110,8 @@ namespace SerialDevices
 					var thread = new System.Threading.Thread(new ThreadStart(worker.Run));
 					thread.IsBackground = true;
 					thread.Start();
+					// An acceptable reply ends the exchange: the worker finishes it.
+					if (IsAcceptable(result)) RemainingCount = 1;
 					break;
 				}
 				}
@@ -117,6 +119,7 @@ namespace SerialDevices
 				{
 					failed = true;
 					FailWithException(ex, LabelResolver.CHpCK5umNL(2646));
+					return;
 				}
 				}
 				// After each reply the timer restarts with the budget for the replies still

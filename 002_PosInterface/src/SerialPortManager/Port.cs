@@ -12,6 +12,8 @@ namespace SerialPortManager
                if (String.IsNullOrEmpty(PortName))
                {
                    string[] PortArray = SerialPort.GetPortNames();
+                   if (PortArray.Length == 0)
+                       throw new PosInterface.CustomException("پورت سریال یافت نشد");
                    PortName = PortArray[0];
                }
                SerialPort port = new SerialPort(PortName, BuadRate, Parity.None, 8, StopBits.One);

@@ -80,7 +80,8 @@ namespace TcpDevices
 			}
 			catch (Exception ex)
 			{
-				clientSocket.Disconnect(false);
+				// A reset connection cannot be disconnected; it is closed and the failure reported all the same.
+				try { clientSocket.Disconnect(false); } catch (Exception) { }
 				clientSocket.Close();
 				FailWithException(ex, LabelResolver.CHpCK5umNL(2600));
 				return;
@@ -172,6 +173,9 @@ namespace TcpDevices
 								var thread = new System.Threading.Thread(new ThreadStart(worker.Run));
 								thread.IsBackground = true;
 								thread.Start();
+								// An acceptable reply ends the exchange: the worker finishes it and
+								// closes the socket, so no further reply is awaited here.
+								if (IsAcceptable(result)) RemainingCount = 1;
 								break;
 							}
 						}
@@ -245,6 +249,9 @@ namespace TcpDevices
 								var thread = new System.Threading.Thread(new ThreadStart(worker.Run));
 								thread.IsBackground = true;
 								thread.Start();
+								// An acceptable reply ends the exchange: the worker finishes it and
+								// closes the socket, so no further reply is awaited here.
+								if (IsAcceptable(result)) RemainingCount = 1;
 								break;
 							}
 						}

@@ -67,8 +67,14 @@ namespace TcpLib
                 {
                     String strError = ".شما از تعداد اتصالات مجاز استفاده می کنید";
                     byte[] errorBytes = System.Text.Encoding.UTF8.GetBytes(strError);
-                    s.Send(errorBytes, 0, errorBytes.Length, SocketFlags.None);
-                    s.Shutdown(SocketShutdown.Both);
+                    // A client already gone cannot take the text; it is closed all the same and
+                    // the accept below is still re-armed.
+                    try
+                    {
+                        s.Send(errorBytes, 0, errorBytes.Length, SocketFlags.None);
+                        s.Shutdown(SocketShutdown.Both);
+                    }
+                    catch (SocketException) { }
                     s.Close();
                 }
                 else
@@ -110,7 +116,9 @@ namespace TcpLib
         private void OnReceive(IAsyncResult i)
         {
             ConnectionState s = (i.AsyncState as ConnectionState);
-            s.WorkingSocket.EndReceive(i);
+            // A reset connection, or one Stop has closed, ends the receive with an exception.
+            try { s.WorkingSocket.EndReceive(i); }
+            catch (Exception) { CloseConnection(s); return; }
             // A completion with nothing available is taken as the peer closing the connection.
             if (s.WorkingSocket.Available == 0)
             {
@@ -147,7 +155,7 @@ namespace TcpLib
                     catch
                     {
                     }
-                    cstate.WorkingSocket.Shutdown(SocketShutdown.Both);
+                    try { cstate.WorkingSocket.Shutdown(SocketShutdown.Both); } catch (Exception) { }
                     cstate.WorkingSocket.Close();
                 }
                 m_Connections.Clear();
@@ -158,7 +166,11 @@ namespace TcpLib
         {
             lock (this)
             {
-                i.WorkingSocket.Shutdown(SocketShutdown.Both);
+                // The provider is told of each connection that ends, once: one Stop has already
+                // dropped is no longer tracked.
+                if (m_Connections.Contains(i))
+                    try { i.WorkingProvider.OnDropConnection(i); } catch { }
+                try { i.WorkingSocket.Shutdown(SocketShutdown.Both); } catch (Exception) { }
                 i.WorkingSocket.Close();
                 if (m_Connections.Contains(i)) m_Connections.Remove(i);
             }

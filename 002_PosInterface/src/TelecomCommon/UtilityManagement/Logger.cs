@@ -44,10 +44,13 @@ namespace TelecomCommon.UtilityManagement
 
                 if (!string.IsNullOrEmpty(FullName))
                 {
-                    StreamWriter Log = new StreamWriter(FullName, true);
-                    Log.WriteLine(DateTime.Now.ToString() + "   " + message);
-                    Log.WriteLine("------------------------------------------------------------------------");
-                    Log.Close();
+                    // One writer at a time, and the file is closed even when a write fails.
+                    lock (this)
+                    using (StreamWriter Log = new StreamWriter(FullName, true))
+                    {
+                        Log.WriteLine(DateTime.Now.ToString() + "   " + message);
+                        Log.WriteLine("------------------------------------------------------------------------");
+                    }
                     GC.Collect();
                     GC.WaitForPendingFinalizers();
                 }
@@ -67,7 +70,6 @@ namespace TelecomCommon.UtilityManagement
 
                 if (!string.IsNullOrEmpty(FullName))
                 {
-                    StreamWriter Log = new StreamWriter(FullName, true);
                     string mes;
 
                     if (EX.InnerException != null)
@@ -79,9 +81,12 @@ namespace TelecomCommon.UtilityManagement
                         mes = "User:" + message + "- EX Message : " + EX.Message + "-StackTrace :" + EX.StackTrace;
                     }
 
-                    Log.WriteLine(DateTime.Now.ToString() + "   " + mes);
-                    Log.WriteLine("------------------------------------------------------------------------");
-                    Log.Close();
+                    lock (this)
+                    using (StreamWriter Log = new StreamWriter(FullName, true))
+                    {
+                        Log.WriteLine(DateTime.Now.ToString() + "   " + mes);
+                        Log.WriteLine("------------------------------------------------------------------------");
+                    }
                     GC.Collect();
                     GC.WaitForPendingFinalizers();
                 }
