@@ -26,6 +26,10 @@ namespace TelviZo.Drivers
         // One POS LAN connection per terminal; serialize per IP in-process.
         private readonly System.Threading.SemaphoreSlim _lock = new System.Threading.SemaphoreSlim(1, 1);
 
+        // POS_IpPort is static, so every driver instance writes it and charges against it under
+        // this one lock: another terminal cannot move it while a charge is using it.
+        private static readonly object IpPortGate = new object();
+
         public BehPardakhtDriver(ILog log, string lang) { _log = log; _lang = lang; }
 
         public string Psp { get { return "BEH_PARDAKHTE_MELLAT"; } }
@@ -50,12 +54,13 @@ namespace TelviZo.Drivers
 
                 // POS_IpPort is static and shared by every instance, which is why each charge
                 // writes it again with this terminal's address.
-                Transaction.Connection.POS_IpPort = new Transaction.Connection.TcpIpInfo
-                {
-                    IP = t.Ip,
-                    PORT = Convert.ToInt16(t.Port),
-                    ReadTimeout = 99000
-                };
+                lock (IpPortGate)
+                    Transaction.Connection.POS_IpPort = new Transaction.Connection.TcpIpInfo
+                    {
+                        IP = t.Ip,
+                        PORT = Convert.ToInt16(t.Port),
+                        ReadTimeout = 99000
+                    };
 
                 _transaction = new Transaction(_connection);
                 _initialized = true;
@@ -71,6 +76,8 @@ namespace TelviZo.Drivers
             {
                 return await Task.Run(() =>
                 {
+                    // POS_IpPort stays this terminal's from its write until the charge returns.
+                    Monitor.Enter(IpPortGate);
                     try
                     {
                         if (!_initialized)
@@ -124,6 +131,7 @@ namespace TelviZo.Drivers
                         _log?.Error("BehPardakht transaction", ex);
                         return new PosResult { Success = false, Message = ex.Message };
                     }
+                    finally { Monitor.Exit(IpPortGate); }
                 }, ct).ConfigureAwait(false);
             }
             finally { _lock.Release(); }

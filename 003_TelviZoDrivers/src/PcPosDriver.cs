@@ -235,6 +235,12 @@ namespace TelviZo.Drivers
             return new PosStatus { Online = null };
         }
 
-        public void Dispose() => PosDriverLock.DisposeIfIdle(_lock);
+        public void Dispose()
+        {
+            // Only an idle driver lets go of its transport; a running charge still owns it.
+            if (!PosDriverLock.DisposeIfIdle(_lock)) return;
+            _pcpos.GetResponse -= OnResponse;
+            PcPosRecovery.CloseTransport(_pcpos, _log, $"{Psp}(dispose)");
+        }
     }
 }

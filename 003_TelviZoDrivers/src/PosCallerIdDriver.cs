@@ -193,6 +193,8 @@ namespace TelviZo.Drivers
                         line_id = line,
                         event_type = CallerIdEventType.LineDisconnected,
                     };
+                    // A recording on a line that is gone is stopped and reported on this event.
+                    HandleRecording(e);
                     _svc.Publish(e, CallerIdSource.PosDevice);
                 }
                 _log?.Warn($"POS CallerID: line count dropped {previous} → {current} (device unplugged?).", null);

@@ -113,9 +113,9 @@ namespace TelviZo.Drivers
                                 $"channelConnected={(alive?.ToString() ?? "unknown")}).",
                                 null);
 
-                            // The request was sent, so the transaction may have been
-                            // approved — report the reply as unreadable, not declined.
-                            if (failedBeforeSend == false)
+                            // The request was sent, or may have been, so the transaction may have
+                            // been approved — report the reply as unreadable, not declined.
+                            if (failedBeforeSend != true)
                             {
                                 _lastError = "unreadable reply";
                                 return new PosResult

@@ -143,10 +143,11 @@ namespace TelviZo.Drivers
             }
             catch (AccessViolationException ave)
             {
-                // An access violation adds to the failure count but does not trigger
-                // ClearAllDevices here. Only the general catch below does that.
+                // An access violation counts as a failure like any other, up to the same limit.
                 _consecutiveFailures++;
                 _log?.Warn($"TechnoCaller AccessViolation ({_consecutiveFailures})", ave);
+                if (_consecutiveFailures >= MaxDllFailuresBeforeClear && _connectedDevices.Count > 0)
+                    ClearAllDevices();
             }
             catch (Exception ex)
             {
