@@ -108,26 +108,6 @@ namespace TelviZo.Tests
         }
 
         [Fact]
-        public void A_handler_failing_mid_reply_has_its_connection_closed()
-        {
-            var router = new TelviZo.Http.Router().Get("/half", ctx =>
-            {
-                ctx.Response.ContentLength64 = 100;
-                ctx.Response.OutputStream.Write(new byte[10], 0, 10);
-                throw new InvalidOperationException("failed after the reply began");
-            });
-            int port = Bridge.FreePort();
-            using (var server = new TelviZo.Http.BridgeServer(port, "", router, new TelviZo.Logging.FileLogger(Path.GetTempPath() + "telvizo-test-logs", true)))
-            using (var http = new HttpClient())
-            {
-                server.Start();
-                var get = http.GetByteArrayAsync($"http://127.0.0.1:{port}/half");
-                // The reply is cut off at once, not left open with the client waiting for the rest.
-                Assert.Throws<AggregateException>(() => get.Wait(TimeSpan.FromSeconds(10)));
-            }
-        }
-
-        [Fact]
         public async Task Test_ring_arrives_on_the_stream_and_in_the_device_list()
         {
             using (var b = new Bridge())

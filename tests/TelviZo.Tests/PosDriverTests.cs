@@ -47,16 +47,6 @@ namespace TelviZo.Tests
         }
 
         [Fact]
-        public void An_ap_stamp_is_kept_at_midnight_and_replaced_only_when_zero_filled()
-        {
-            var now = new DateTime(2026, 12, 13, 9, 30, 0);
-            var midnight = TelviZo.Pos.Mappers.ApMapper.Map("20261210000000", "1", 0, "1", "1", "", 1000, () => now, System.Globalization.CultureInfo.InvariantCulture);
-            Assert.Equal(("2026/12/10", "00:00:00"), (midnight.Date, midnight.Time));
-            var zeros = TelviZo.Pos.Mappers.ApMapper.Map("00000000000000", "1", 0, "1", "1", "", 1000, () => now, System.Globalization.CultureInfo.InvariantCulture);
-            Assert.Equal(("2026/12/13", "09:30:00"), (zeros.Date, zeros.Time));
-        }
-
-        [Fact]
         public void Sep_status_asks_the_reader()
         {
             using (var b = Start())

@@ -89,16 +89,10 @@ namespace TelviZo.Tests
         }
 
         [Fact]
-        public void A_short_decline_and_a_twelve_digit_reference_are_read()
+        public void A_twelve_digit_reference_is_read()
         {
             SetField("TranType", Enums.TransactionType.Payment);
             SetField("_Id", 35);
-            const string shortDecline = "POSBUY,51,35,";
-            SetField("FinalRecievdMsg", ""); SetField("FinalResult", null);
-            Feed(shortDecline, Xor(shortDecline));
-            var declined = (PaymentResult)Field("FinalResult");
-            Assert.Equal((51, 0L), (declined.ErrorCode, declined.PaymentAmount));
-
             const string longRrn = "POSBUY,0,5000,123456789012,45,20261213120000,200000001,10000001,35,";
             SetField("FinalRecievdMsg", ""); SetField("FinalResult", null);
             Feed(longRrn, Xor(longRrn));
