@@ -45,7 +45,7 @@ namespace HexCodec
         public static string BytesToHex(byte[] bArray)
         {
             int len = bArray.Length;
-            string hexVals = LabelResolver.CHpCK5umNL(1080);
+            string hexVals = LabelResolver.GetString(1080);
             string retStr = "";
 
             for (int i = 0; i < len; i++)
@@ -64,7 +64,7 @@ namespace HexCodec
             {
                 // Each character is formatted by its numeric code, not by its digit value.
                 int tmp = c;
-                result += String.Format(LabelResolver.CHpCK5umNL(1116), Convert.ToUInt32(tmp.ToString()));
+                result += String.Format(LabelResolver.GetString(1116), Convert.ToUInt32(tmp.ToString()));
             }
             return result;
         }
@@ -78,7 +78,7 @@ namespace HexCodec
         {
             StringBuilder hex = new StringBuilder(ba.Length * 2);
             foreach (byte b in ba)
-                hex.AppendFormat(LabelResolver.CHpCK5umNL(1116), b);
+                hex.AppendFormat(LabelResolver.GetString(1116), b);
             return hex.ToString();
         }
 

@@ -2,7 +2,7 @@ using System;
 using System.Runtime.CompilerServices;
 using Common;
 using Resources;
-using e0yyA9sRohQYRrHEbW;
+using Timing;
 
 namespace PaymentTerminal
 {
@@ -34,8 +34,8 @@ namespace PaymentTerminal
 			string text = "";
 			if (exception != null)
 			{
-				text = text + LabelResolver.CHpCK5umNL(2340) + exception.Message;
-				text = text + LabelResolver.CHpCK5umNL(2386) + exception.StackTrace;
+				text = text + LabelResolver.GetString(2340) + exception.Message;
+				text = text + LabelResolver.GetString(2386) + exception.StackTrace;
 			}
 			Finish(message + text);
 		}
@@ -58,9 +58,9 @@ namespace PaymentTerminal
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		protected bool CanContinue()
 		{
-			if (Timer.iwuELtWly())
+			if (Timer.IsExpired())
 			{
-				FailWith(LabelResolver.CHpCK5umNL(2440));
+				FailWith(LabelResolver.GetString(2440));
 				return false;
 			}
 			return true;

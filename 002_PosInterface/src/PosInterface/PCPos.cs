@@ -188,13 +188,13 @@ namespace PosInterface
                 // handler.OnFinish and not as a return value.
                 if (IsExecutionInProgress)
                 {
-                    handler.OnFinish(LabelResolver.CHpCK5umNL(3182));
+                    handler.OnFinish(LabelResolver.GetString(3182));
                     return;
                 }
 
                 if (channel == null)
                 {
-                    handler.OnFinish(LabelResolver.CHpCK5umNL(3312));
+                    handler.OnFinish(LabelResolver.GetString(3312));
                     return;
                 }
 
@@ -209,7 +209,7 @@ namespace PosInterface
                 // A request is refused when numBytes is above 10 and is then not sent.
                 if (numBytes > 10)
                 {
-                    handler.OnFinish(LabelResolver.CHpCK5umNL(3468));
+                    handler.OnFinish(LabelResolver.GetString(3468));
                     return;
                 }
 
@@ -239,13 +239,13 @@ namespace PosInterface
             {
                 if (IsExecutionInProgress)
                 {
-                    handler.OnFinish(LabelResolver.CHpCK5umNL(3182));
+                    handler.OnFinish(LabelResolver.GetString(3182));
                     return;
                 }
 
                 if (channel == null)
                 {
-                    handler.OnFinish(LabelResolver.CHpCK5umNL(3312));
+                    handler.OnFinish(LabelResolver.GetString(3312));
                     return;
                 }
 
@@ -259,7 +259,7 @@ namespace PosInterface
                 // A request is refused when numBytes is above 10 and is then not sent.
                 if (numBytes > 10)
                 {
-                    handler.OnFinish(LabelResolver.CHpCK5umNL(3468));
+                    handler.OnFinish(LabelResolver.GetString(3468));
                     return;
                 }
 
@@ -288,13 +288,13 @@ namespace PosInterface
             {
                 if (IsExecutionInProgress)
                 {
-                    handler.OnFinish(LabelResolver.CHpCK5umNL(3182));
+                    handler.OnFinish(LabelResolver.GetString(3182));
                     return;
                 }
 
                 if (channel == null)
                 {
-                    handler.OnFinish(LabelResolver.CHpCK5umNL(3312));
+                    handler.OnFinish(LabelResolver.GetString(3312));
                     return;
                 }
 
@@ -303,7 +303,7 @@ namespace PosInterface
                 // number of entries.
                 if (!checkPayIdBill(PaymentIds, BillIds, ref msg))
                 {
-                    handler.OnFinish(LabelResolver.CHpCK5umNL(3516) + msg);
+                    handler.OnFinish(LabelResolver.GetString(3516) + msg);
                     return;
                 }
 
@@ -318,7 +318,7 @@ namespace PosInterface
                 // More than 10 expected responses is rejected before anything is sent.
                 if (expectedResponseCount > 10)
                 {
-                    handler.OnFinish(LabelResolver.CHpCK5umNL(3576));
+                    handler.OnFinish(LabelResolver.GetString(3576));
                     return;    
                 }
 
@@ -345,13 +345,13 @@ namespace PosInterface
             {
                 if (IsExecutionInProgress)
                 {
-                    handler.OnFinish(LabelResolver.CHpCK5umNL(3182));
+                    handler.OnFinish(LabelResolver.GetString(3182));
                     return;
                 }
 
                 if (channel == null)
                 {
-                    handler.OnFinish(LabelResolver.CHpCK5umNL(3312));
+                    handler.OnFinish(LabelResolver.GetString(3312));
                     return;
                 }
 
@@ -385,20 +385,20 @@ namespace PosInterface
             {
                 if (IsExecutionInProgress)
                 {
-                    handler.OnFinish(LabelResolver.CHpCK5umNL(3182));
+                    handler.OnFinish(LabelResolver.GetString(3182));
                     return;
                 }
 
                 if (channel == null)
                 {
-                    handler.OnFinish(LabelResolver.CHpCK5umNL(3312));
+                    handler.OnFinish(LabelResolver.GetString(3312));
                     return;
                 }
 
                 // Zero or negative inquiry codes are rejected before any request is built.
                 if (inquiryCode <= 0)
                 {
-                    handler.OnFinish(LabelResolver.CHpCK5umNL(3668));
+                    handler.OnFinish(LabelResolver.GetString(3668));
                     return;
                 }
 
@@ -411,7 +411,7 @@ namespace PosInterface
 
                 if (numBytes > 10)
                 {
-                    handler.OnFinish(LabelResolver.CHpCK5umNL(3468));
+                    handler.OnFinish(LabelResolver.GetString(3468));
                     return;
                 }
 
@@ -525,7 +525,7 @@ namespace PosInterface
             // "1;2" against "5" gives counts 2 and 1, so the check fails and msg is set.
             if (paymentIdList.GetLength(0) != billIdList.GetLength(0))
             {
-                msg = LabelResolver.CHpCK5umNL(982);
+                msg = LabelResolver.GetString(982);
                 return false;
             }
             return true;

@@ -35,8 +35,8 @@ namespace SerialDevices
 			RemainingCount = expectedReplies;
 			// The overall budget is replyTimeout times the reply count; 3 replies at 5000 ms gives
 			// 15000.
-			Timer.S5y78v0mf(replyTimeout * RemainingCount);
-			Timer.jsfl3pxuy();
+			Timer.TimeoutMs = replyTimeout * RemainingCount;
+			Timer.Start();
 			try
 			{
 				// Closes any port left open by a previous request before opening a new one.
@@ -49,7 +49,7 @@ namespace SerialDevices
 			}
 			catch (Exception ex)
 			{
-				FailWithException(ex, LabelResolver.CHpCK5umNL(2544));
+				FailWithException(ex, LabelResolver.GetString(2544));
 				return;
 			}
 			if (!CanContinue())
@@ -58,13 +58,13 @@ namespace SerialDevices
 			}
 			try
 			{
-				// The write and read timeouts take the value of Timer.rdPqOpqWy(), cast to int.
-				port.WriteTimeout = (int)Timer.rdPqOpqWy();
+				// The write and read timeouts take the value of Timer.RemainingMilliseconds(), cast to int.
+				port.WriteTimeout = (int)Timer.RemainingMilliseconds();
 				port.Write(data, 0, data.Length);
 			}
 			catch (Exception ex)
 			{
-				FailWithException(ex, LabelResolver.CHpCK5umNL(2600));
+				FailWithException(ex, LabelResolver.GetString(2600));
 				return;
 			}
 			if (!CanContinue())
@@ -80,13 +80,13 @@ namespace SerialDevices
 				TransactionResult result = null;
 				bool valid = true;
 				bool failed = false;
-				while (result == null & valid && received < 1000 && !failed && !Timer.iwuELtWly())
+				while (result == null & valid && received < 1000 && !failed && !Timer.IsExpired())
 				{
 					try
 				{
 				var state = new SerialReadState();
 				state.Context = context;
-				port.ReadTimeout = (int)Timer.rdPqOpqWy();
+				port.ReadTimeout = (int)Timer.RemainingMilliseconds();
 				// Polls BytesToRead every 10 ms instead of blocking in Read.
 				state.cnt = port.BytesToRead;
 				if (state.cnt > 0)
@@ -118,31 +118,31 @@ namespace SerialDevices
 				catch (Exception ex)
 				{
 					failed = true;
-					FailWithException(ex, LabelResolver.CHpCK5umNL(2646));
+					FailWithException(ex, LabelResolver.GetString(2646));
 					return;
 				}
 				}
 				// After each reply the timer restarts with the budget for the replies still
 				// awaited; 2 left at 5000 ms gives 10000.
 				RemainingCount--;
-				Timer.nkno1qSsm();
-				Timer.S5y78v0mf(RemainingCount * replyTimeout);
-				Timer.jsfl3pxuy();
+				Timer.Stop();
+				Timer.TimeoutMs = RemainingCount * replyTimeout;
+				Timer.Start();
 				// The checks run in this order: data the codec rejected, nothing received, then no
 				// complete reply.
 				if (!valid)
 				{
-					FailWith(LabelResolver.CHpCK5umNL(2686));
+					FailWith(LabelResolver.GetString(2686));
 					return;
 				}
 				if (received == 0)
 				{
-					FailWith(LabelResolver.CHpCK5umNL(2760));
+					FailWith(LabelResolver.GetString(2760));
 					return;
 				}
 				if (result == null)
 				{
-					FailWith(LabelResolver.CHpCK5umNL(2810));
+					FailWith(LabelResolver.GetString(2810));
 					return;
 				}
 			}
@@ -188,7 +188,7 @@ namespace SerialDevices
 				// expected reply. An acceptable error code also ends the exchange.
 				if (State.cnt == 1 || State.Context.Owner.IsAcceptable(res))
 				{
-					State.Context.Owner.Finish(LabelResolver.CHpCK5umNL(3024));
+					State.Context.Owner.Finish(LabelResolver.GetString(3024));
 				}
 			}
 			

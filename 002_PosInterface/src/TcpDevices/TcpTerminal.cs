@@ -44,7 +44,7 @@ namespace TcpDevices
 			}
 			CompletionHandler = context.handler;
 			RemainingCount = expectedReplies;
-			Timer.S5y78v0mf(replyTimeout * RemainingCount);
+			Timer.TimeoutMs = replyTimeout * RemainingCount;
 			IPAddress address;
 			IPEndPoint endPoint;
 			try
@@ -57,14 +57,14 @@ namespace TcpDevices
 			}
 			catch (Exception ex)
 			{
-				FailWithException(ex, LabelResolver.CHpCK5umNL(2870));
+				FailWithException(ex, LabelResolver.GetString(2870));
 				return;
 			}
 			clientSocket.ReceiveBufferSize = int.MaxValue;
 			clientSocket.SendBufferSize = int.MaxValue;
 			if (!ConnectWithTimeout(clientSocket, endPoint, connectTimeout))
 			{
-				FailWith(LabelResolver.CHpCK5umNL(2956));
+				FailWith(LabelResolver.GetString(2956));
 				return;
 			}
 			try
@@ -83,7 +83,7 @@ namespace TcpDevices
 				// A reset connection cannot be disconnected; it is closed and the failure reported all the same.
 				try { clientSocket.Disconnect(false); } catch (Exception) { }
 				clientSocket.Close();
-				FailWithException(ex, LabelResolver.CHpCK5umNL(2600));
+				FailWithException(ex, LabelResolver.GetString(2600));
 				return;
 			}
 			if (!keepConnection)
@@ -103,10 +103,10 @@ namespace TcpDevices
 				// FailWith also disconnects.
 				if (expectedReplies <= 0)
 				{
-					FailWith(LabelResolver.CHpCK5umNL(3024));
+					FailWith(LabelResolver.GetString(3024));
 					return;
 				}
-				Timer.jsfl3pxuy();
+				Timer.Start();
 				if (!CanContinue())
 				{
 					return;
@@ -122,7 +122,7 @@ namespace TcpDevices
 				}
 				catch (Exception ex)
 				{
-					FailWithException(ex, LabelResolver.CHpCK5umNL(3052));
+					FailWithException(ex, LabelResolver.GetString(3052));
 					return;
 				}
 				if (!CanContinue())
@@ -136,18 +136,18 @@ namespace TcpDevices
 					{
 						replySocket.Close();
 					}
-					replySocket = AcceptWithTimeout(listenerSocket, (int)Timer.rdPqOpqWy());
+					replySocket = AcceptWithTimeout(listenerSocket, (int)Timer.RemainingMilliseconds());
 					// Connections from any address other than the terminal's are closed, and the
 					// wait resumes with whatever time remains. A null socket means the time ran
 					// out.
 					while (replySocket != null && !IsFromAddress(replySocket, address))
 					{
 						replySocket.Close();
-						replySocket = Timer.iwuELtWly() ? null : AcceptWithTimeout(listenerSocket, (int)Timer.rdPqOpqWy());
+						replySocket = Timer.IsExpired() ? null : AcceptWithTimeout(listenerSocket, (int)Timer.RemainingMilliseconds());
 					}
 					if (replySocket == null)
 					{
-						FailWith(LabelResolver.CHpCK5umNL(3110));
+						FailWith(LabelResolver.GetString(3110));
 						return;
 					}
 					var buffer = new byte[1000];
@@ -155,11 +155,11 @@ namespace TcpDevices
 					TransactionResult result = null;
 					bool valid = true;
 					bool failed = false;
-					while (result == null & valid && received < 1000 && !failed && !Timer.iwuELtWly())
+					while (result == null & valid && received < 1000 && !failed && !Timer.IsExpired())
 					{
 						try
 						{
-							replySocket.ReceiveTimeout = (int)Timer.rdPqOpqWy();
+							replySocket.ReceiveTimeout = (int)Timer.RemainingMilliseconds();
 							// Receive may return only part of a reply. Bytes build up until
 							// TryParseResponse reports a complete reply, the 1000 bytes are used,
 							// or time runs out.
@@ -182,31 +182,31 @@ namespace TcpDevices
 						catch (Exception ex)
 						{
 							failed = true;
-							FailWithException(ex, LabelResolver.CHpCK5umNL(2646));
+							FailWithException(ex, LabelResolver.GetString(2646));
 							return;
 						}
 					}
 					// Restarts the timer with the budget for the replies still awaited; 2 left at
 					// 5000 ms gives 10000.
 					RemainingCount--;
-					Timer.nkno1qSsm();
-					Timer.S5y78v0mf(RemainingCount * replyTimeout);
-					Timer.jsfl3pxuy();
+					Timer.Stop();
+					Timer.TimeoutMs = RemainingCount * replyTimeout;
+					Timer.Start();
 					// The checks run in this order: data the codec rejected, nothing received,
 					// then no complete reply.
 					if (!valid)
 					{
-						FailWith(LabelResolver.CHpCK5umNL(2686));
+						FailWith(LabelResolver.GetString(2686));
 						return;
 					}
 					if (received == 0)
 					{
-						FailWith(LabelResolver.CHpCK5umNL(2760));
+						FailWith(LabelResolver.GetString(2760));
 						return;
 					}
 					if (result == null)
 					{
-						FailWith(LabelResolver.CHpCK5umNL(2810));
+						FailWith(LabelResolver.GetString(2810));
 						return;
 					}
 				}
@@ -216,10 +216,10 @@ namespace TcpDevices
 			{
 				if (expectedReplies <= 0)
 				{
-					FailWith(LabelResolver.CHpCK5umNL(3024));
+					FailWith(LabelResolver.GetString(3024));
 					return;
 				}
-				Timer.jsfl3pxuy();
+				Timer.Start();
 				if (!CanContinue())
 				{
 					return;
@@ -233,12 +233,12 @@ namespace TcpDevices
 					TransactionResult result = null;
 					bool valid = true;
 					bool failed = false;
-					while (result == null & valid && received < 1000 && !failed && !Timer.iwuELtWly())
+					while (result == null & valid && received < 1000 && !failed && !Timer.IsExpired())
 					{
 						try
 						{
 							// Each Receive may wait only as long as the remaining budget.
-							clientSocket.ReceiveTimeout = (int)Timer.rdPqOpqWy();
+							clientSocket.ReceiveTimeout = (int)Timer.RemainingMilliseconds();
 							received += clientSocket.Receive(buffer, received, 1000 - received, SocketFlags.None);
 							if (PosMessageCodec.TryParseResponse(buffer, received, out valid, out result))
 							{
@@ -258,27 +258,27 @@ namespace TcpDevices
 						catch (Exception ex)
 						{
 							failed = true;
-							FailWithException(ex, LabelResolver.CHpCK5umNL(2646));
+							FailWithException(ex, LabelResolver.GetString(2646));
 							return;
 						}
 					}
 					RemainingCount--;
-					Timer.nkno1qSsm();
-					Timer.S5y78v0mf(RemainingCount * replyTimeout);
-					Timer.jsfl3pxuy();
+					Timer.Stop();
+					Timer.TimeoutMs = RemainingCount * replyTimeout;
+					Timer.Start();
 					if (!valid)
 					{
-						FailWith(LabelResolver.CHpCK5umNL(2686));
+						FailWith(LabelResolver.GetString(2686));
 						return;
 					}
 					if (received == 0)
 					{
-						FailWith(LabelResolver.CHpCK5umNL(2760));
+						FailWith(LabelResolver.GetString(2760));
 						return;
 					}
 					if (result == null)
 					{
-						FailWith(LabelResolver.CHpCK5umNL(2810));
+						FailWith(LabelResolver.GetString(2810));
 						return;
 					}
 				}
@@ -375,7 +375,7 @@ namespace TcpDevices
 				// ends the exchange early.
 				if (cnt == 1 || Context.Owner.IsAcceptable(res))
 				{
-					Context.Owner.Finish(LabelResolver.CHpCK5umNL(3024));
+					Context.Owner.Finish(LabelResolver.GetString(3024));
 					// Closing the listener stops further inbound connections once the exchange has
 					// finished.
 					Context.Owner.listenerSocket.Close();
@@ -400,7 +400,7 @@ namespace TcpDevices
 				Context.handler.OnTransactionDone(res);
 				if (cnt == 1 || Context.Owner.IsAcceptable(res))
 				{
-					Context.Owner.Finish(LabelResolver.CHpCK5umNL(3024));
+					Context.Owner.Finish(LabelResolver.GetString(3024));
 					// Closing the client socket ends the shared connection once the exchange has
 					// finished.
 					Context.Owner.clientSocket.Close();
