@@ -7,6 +7,8 @@ cd "$(dirname "$0")/.."
 export PATH="$PWD/stubs/tools:$PATH" TELVIZO_TOOLS_STATE="$(mktemp)"
 # The native stand-ins (caller-ID devices, Win32 pump, spooler).
 export LD_LIBRARY_PATH="$PWD/stubs/native${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
+# The AP reply listener shares its port number with the card reader stand-in on this machine.
+export LD_PRELOAD="$PWD/stubs/native/libportwait.so"
 runner="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 set +e
 mono "$runner" tests/TelviZo.Tests/bin/Debug/TelviZo.Tests.dll -noshadow "$@" | tee /tmp/telvizo-tests.out

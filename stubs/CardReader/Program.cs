@@ -20,7 +20,6 @@ using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
-using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 
@@ -54,26 +53,8 @@ namespace CardReader
             return 0;
         }
 
-        [DllImport("libc", SetLastError = true)]
-        static extern int sched_setscheduler(int pid, int policy, ref int priority);
-
         static void ServeTcp(IPEndPoint at)
         {
-            // An AP caller binds this very port for the reply right after sending its request, so
-            // the listener must be gone first: this thread runs real-time (SCHED_FIFO, needs root)
-            // so that it closes the listener as soon as the connection is accepted.
-            int priority = 50;
-            if (sched_setscheduler(0, 1, ref priority) != 0)
-                Console.WriteLine("warning: no real-time priority; AP replies may lose the race for the port");
-            // One accept and close at start, so the first caller is not slowed by compiling them.
-            var warm = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-            warm.Bind(new IPEndPoint(at.Address, 0));
-            warm.Listen(1);
-            using (var probe = new TcpClient(at.Address.ToString(), ((IPEndPoint)warm.LocalEndPoint).Port))
-            {
-                warm.Accept().Close();
-                warm.Close();
-            }
             bool announced = false;
             while (true)
             {
@@ -90,7 +71,8 @@ namespace CardReader
                 announced = true;
                 Socket conn = listener.Accept();
                 // A reader serves one caller at a time, and an AP caller listens on this very
-                // port for the reply, so the port is given up at once.
+                // port for the reply, so the port is given up at once (the caller's bind waits for
+                // it under stubs/native/libportwait.so, as if the reader were another host).
                 listener.Close();
                 try { Handle(conn, at); }
                 catch (Exception ex) { Console.WriteLine("request failed: " + ex.Message); }

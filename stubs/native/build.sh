@@ -4,6 +4,7 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 gcc -shared -fPIC -O2 -o libptymodem.so ptymodem.c -ldl
+gcc -shared -fPIC -O2 -o libportwait.so portwait.c -ldl
 gcc -shared -fPIC -O2 -o libkernel32.so win32pump.c -lpthread
 gcc -shared -fPIC -O2 -o libuser32.so win32pump.c -lpthread
 gcc -shared -fPIC -O2 -o libTechnoCaller.so technocaller.c
