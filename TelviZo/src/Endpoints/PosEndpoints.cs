@@ -35,13 +35,13 @@ namespace TelviZo.Endpoints
                 if (req == null || string.IsNullOrEmpty(req.psp))
                     return ctx.Json(new { ok = false, error = "Missing psp" }, 400);
 
-                if (req.psp == "BEH_PARDAKHTE_MELLAT")
+                if (req.psp == Psp.BEH_PARDAKHTE_MELLAT)
                 {
                     if (req.port < 0 || req.port > short.MaxValue)
                         return ctx.Json(new { ok = false, error = $"Port {req.port} out of range for BEH_PARDAKHTE_MELLAT (max {short.MaxValue})" }, 400);
                 }
 
-                if (req.psp == "IRAN_KISH" && string.IsNullOrEmpty(req.merchantCode))
+                if (req.psp == Psp.IRAN_KISH && string.IsNullOrEmpty(req.merchantCode))
                     return ctx.Json(new { ok = false, error = "merchantCode is required for IRAN_KISH" }, 400);
 
                 try

@@ -64,11 +64,11 @@ namespace TelviZo.Endpoints
                         return ctx.Json(new { success = false, message = "printer not found" }, 404);
                     }
 
-                    PaperSize ps2 = ps.DefaultPageSettings.PaperSize;
+                    PaperSize paper = ps.DefaultPageSettings.PaperSize;
                     // PaperSize is in hundredths of an inch; 25.4 / 100 converts to mm, so 315
                     // becomes 80.01mm.
-                    double widthMm = ps2.Width * 25.4 / 100.0;
-                    double heightMm = ps2.Height * 25.4 / 100.0;
+                    double widthMm = paper.Width * 25.4 / 100.0;
+                    double heightMm = paper.Height * 25.4 / 100.0;
 
                     // The driver's printable region and hard margin.
                     double? printableWidthMm = null, printableHeightMm = null, hardMarginMm = null;
@@ -101,13 +101,13 @@ namespace TelviZo.Endpoints
                     // of the reply still succeeds.
                     try
                     {
-                        if (ps2.Width > 0 && ps2.Height > 0)
+                        if (paper.Width > 0 && paper.Height > 0)
                         {
                             // Probes run only when the driver reports a positive default size, so
                             // a zero width never reaches the custom PaperSize. The short height is
                             // the first call, so probeWidthMm reflects the 50mm request.
-                            double shortH = ProbePageHeightMm(ps, ps2.Width, 50.0, out probeWidthMm);
-                            double longH = ProbePageHeightMm(ps, ps2.Width, 250.0, out _);
+                            double shortH = ProbePageHeightMm(ps, paper.Width, 50.0, out probeWidthMm);
+                            double longH = ProbePageHeightMm(ps, paper.Width, 250.0, out _);
                             probeShortMm = shortH;
                             probeLongMm = longH;
                             // A driver that clamps every request to one fixed page returns nearly

@@ -77,7 +77,7 @@ namespace TelviZo.Services
                     // too small buffer, throws instead of returning a partial list.
                     if (!EnumJobs(hPrinter, 0, MaxJobs, 1, buf, needed, out needed, out returned))
                         throw new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error(),
-                            $"EnumJobs failed");
+                            "EnumJobs failed");
                     var info1Size = Marshal.SizeOf(typeof(JOB_INFO_1));
                     for (uint i = 0; i < returned; i++)
                     {
@@ -116,7 +116,7 @@ namespace TelviZo.Services
                 GetPrinter(hPrinter, 2, IntPtr.Zero, 0, out needed);
                 if (needed == 0)
                     throw new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error(),
-                        $"GetPrinter size probe failed");
+                        "GetPrinter size probe failed");
                 var buf = Marshal.AllocHGlobal((int)needed);
                 try
                 {
