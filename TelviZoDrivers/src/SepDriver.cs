@@ -97,8 +97,7 @@ namespace TelviZo.Drivers
 
                         DateTime t0 = DateTime.UtcNow;
                         var sepResult = _factory.PcStarterPurchase(req.Amount.ToString(), string.Empty, req.OrderCode.ToString(), string.Empty, _terminalNumber);
-                        TimeSpan moved = DateTime.UtcNow - t0;
-                        long ms = (long)moved.TotalMilliseconds;
+                        long ms = (long)(DateTime.UtcNow - t0).TotalMilliseconds;
 
                         if (sepResult == null)
                         {
