@@ -233,9 +233,8 @@ namespace PosInterface
                         if (CheckSumstarterIndex > 0)
                         {
 
-                            List<byte> TestList = OrginalByteArray.ToList().GetRange(1, CheckSumstarterIndex - 1);
-                            string TestString = Encoding.ASCII.GetString(TestList.ToArray());
-                            byte CheckSum = MakeCheckSum(TestList.ToArray());
+                            List<byte> BodyList = OrginalByteArray.ToList().GetRange(1, CheckSumstarterIndex - 1);
+                            byte CheckSum = MakeCheckSum(BodyList.ToArray());
                             string HEX = CheckSum.ToString("X2");
 
                             List<byte> ChecksumlList = OrginalByteArray.ToList().GetRange(CheckSumstarterIndex + 1, CheckSumEnterIndex - CheckSumstarterIndex - 1);
