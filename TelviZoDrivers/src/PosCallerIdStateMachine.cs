@@ -36,7 +36,7 @@ namespace TelviZo.Drivers
             public DateTime? AnswerTime;
 
             /// <summary>A call that rang first came in; one that did not was dialled out.</summary>
-            public CallLogType Direction => LastRing.HasValue ? CallLogType.Incoming : CallLogType.OutCome;
+            public CallLogType Direction => LastRing.HasValue ? CallLogType.Incoming : CallLogType.Outgoing;
         }
 
         /// <summary>The device now reports this many lines: the lines that came or went.</summary>

@@ -243,7 +243,7 @@ namespace TelviZo.Drivers
             c.tel_status = "HOLD_DOWN";
             // log_type is set only for answered calls. Unanswered hang-ups leave it at its
             // default.
-            if (wasAnswered) c.log_type = CallLogType.OutCome;
+            if (wasAnswered) c.log_type = CallLogType.Outgoing;
             return c;
         }
 

@@ -26,7 +26,7 @@ namespace TelviZo.CallerId
     public enum CallLogType
     {
         Incoming,
-        OutCome,
+        Outgoing,
         NotAnswer
     }
 
